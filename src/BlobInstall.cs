@@ -77,7 +77,7 @@ namespace BlobInstaller
 
                 // create request and set parameters
                 webrequest = (HttpWebRequest)WebRequest.Create(
-                                                    "https://www.google-analytics.com/collect");
+                                                    Properties.Settings.Default.AnalyticsUrl);
                 webrequest.Method = "POST";
                 webrequest.ContentType = "application/x-www-form-urlencoded";
                 byte[] bytes = Encoding.UTF8.GetBytes(url);
@@ -343,7 +343,7 @@ namespace BlobInstaller
 
                 foreach(string filename in filenames)
                 {
-                    string url = "https://www.obrotec.com/bin/" + filename;
+                    string url = Properties.Settings.Default.DownloadUrl + filename;
                     string tmpPath = dir + "\\" + filename;
 
                     if (String.IsNullOrEmpty(DownloadFile(url, tmpPath)))
@@ -487,6 +487,7 @@ namespace BlobInstaller
         public BlobInstall()
         {
             InitializeComponent();
+            CreateHandle();     // the worker's Invoke calls need the window handle
             StartInstallerThread();
         }
 
