@@ -190,6 +190,8 @@ namespace BlobInstaller
             
                 if (key != null && key.GetValue("Release") != null)
                     release = (int)key.GetValue("Release");
+                if (key != null)
+                    key.Close();
             }
             catch (Exception)
             { }
@@ -234,6 +236,8 @@ namespace BlobInstaller
                     return;
                 }
 
+                if (info != null)
+                    info.bDownloadSucceeded = true;
                 return;
             }
             catch (Exception)
@@ -242,6 +246,7 @@ namespace BlobInstaller
             {
                 if (info != null)
                     info.bDownloadCompleted = true;
+                ((WebClient)sender).Dispose();
             }
         }
 
@@ -299,6 +304,7 @@ namespace BlobInstaller
                 this.Invoke(displayErrorDelegate,
                     new object[] { "Cannot download \"" + url + "\" (" + exc.Message + ").",
                                     "Cannot Download File" });
+                return null;
             }
 
             while ( ! info.bDownloadCompleted)
@@ -307,10 +313,10 @@ namespace BlobInstaller
                 Application.DoEvents();
             }
 
-            // ensure file exists and is of non-zero size
+            // ensure the download succeeded and the file exists and is of non-zero size
             try
             {
-                if ( ! File.Exists(fullPath))
+                if ( ! info.bDownloadSucceeded || ! File.Exists(fullPath))
                     return null;
 
                 FileInfo  fi = new System.IO.FileInfo(fullPath);
@@ -400,6 +406,7 @@ namespace BlobInstaller
                 process.StartInfo = startInfo;
 
                 process.Start();
+                process.Close();
                 return true;
             }
             catch (Exception exc)
@@ -518,6 +525,7 @@ namespace BlobInstaller
         public string url;
         public string fullpath;
         public bool bDownloadCompleted;
+        public bool bDownloadSucceeded;
     }
 
     static class Program

@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -148,6 +149,31 @@ namespace BlobInstaller.Tests
             return shown;
         }
 
+        // a server whose connection breaks off partway through each download, leaving
+        // 20,000 of the 40,000 bytes it announces
+        static void CutOff(TcpListener listener)
+        {
+            try
+            {
+                while (true)
+                    using (Socket client = listener.AcceptSocket())
+                    {
+                        byte[] request = new byte[4096];
+                        bool get = Encoding.ASCII.GetString(request, 0, client.Receive(request)).StartsWith("GET");
+
+                        client.Send(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 40000\r\nConnection: close\r\n\r\n"));
+                        if (get)
+                        {
+                            client.Send(new byte[20000]);
+                            Thread.Sleep(500);
+                        }
+                        client.LingerState = new LingerOption(true, 0);     // closes with a reset
+                    }
+            }
+            catch (SocketException)
+            { }
+        }
+
         [Fact]
         public void StartOpensTheWindowAndItsWorkerReportsToIt()
         {
@@ -200,8 +226,14 @@ namespace BlobInstaller.Tests
             Shown missing = Run();
             Serve("concrt140.dll", 10239);
             Shown small = Run();
+            TcpListener cutter = new TcpListener(IPAddress.Loopback, 0);
+            cutter.Start();
+            new Thread(() => CutOff(cutter)) { IsBackground = true }.Start();
+            Properties.Settings.Default["DownloadUrl"] = "http://127.0.0.1:" + ((IPEndPoint)cutter.LocalEndpoint).Port + "/";
+            Shown cut = Run();
+            cutter.Stop();
 
-            foreach (Shown shown in new[] { missing, small })
+            foreach (Shown shown in new[] { missing, small, cut })
             {
                 Assert.Equal(new[] { "Cannot Download File" }, shown.Captions);
                 Assert.DoesNotContain("Starting the  Blob install Manager", shown.Status);
