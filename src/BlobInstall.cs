@@ -313,7 +313,7 @@ namespace BlobInstaller
                 Application.DoEvents();
             }
 
-            // ensure the download succeeded and the file exists and is of non-zero size
+            // ensure the download succeeded and the file exists and is of the minimum size
             try
             {
                 if ( ! info.bDownloadSucceeded || ! File.Exists(fullPath))
