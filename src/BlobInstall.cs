@@ -55,17 +55,17 @@ namespace BlobInstaller
                 MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
 
-        // generate a web anlytics event
+        // generate a web analytics event
         private Boolean GenerateAnalyticsEvent()
         {
-            string          url = null;
+            string          postData = null;
             HttpWebRequest  webrequest;
             HttpWebResponse httpwebresponse = null;
 
             try
             {
                 // create a data object
-                url = "v=1" +
+                postData = "v=1" +
                     "&t=event" +
                     "&tid=UA-XXXXXXXX-X" +
                     "&cid=555" +
@@ -80,7 +80,7 @@ namespace BlobInstaller
                                                     Properties.Settings.Default.AnalyticsUrl);
                 webrequest.Method = "POST";
                 webrequest.ContentType = "application/x-www-form-urlencoded";
-                byte[] bytes = Encoding.UTF8.GetBytes(url);
+                byte[] bytes = Encoding.UTF8.GetBytes(postData);
 
                 // add POST data to request
                 if (bytes != null && bytes.Length > 0)
