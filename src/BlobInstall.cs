@@ -446,7 +446,7 @@ namespace BlobInstaller
             // download the installer to the TEMP folder and wait
             if (String.IsNullOrEmpty(folder = DownloadBlobInstallationFiles()))
             {
-                this.Invoke(closeFormDelegate, (object[])null);
+                this.Invoke(closeFormDelegate);
                 return;
             }
 
@@ -486,7 +486,7 @@ namespace BlobInstaller
                 this.err = "Cannot start the Blob Installer background thread (" +
                     exc.Message + ")";
                 this.errhdr = "Cannot Start Blob Installer";
-                this.Invoke(closeFormDelegate, (object[])null);
+                this.Invoke(closeFormDelegate);
             }
         }
 
